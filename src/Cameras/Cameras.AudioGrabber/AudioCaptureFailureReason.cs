@@ -1,0 +1,10 @@
+namespace Cameras.AudioGrabber
+{
+    public enum AudioCaptureFailureReason
+    {
+        None,
+        DeviceDisabled,
+        DeviceUnplugged,
+        AudioServiceNotRunning
+    }
+}

@@ -1,0 +1,12 @@
+namespace Cameras.AudioGrabber
+{
+    public enum AudioGrabberState
+    {
+        None,
+        Idle,
+        Starting,
+        Capturing,
+        Stopping,
+        Disposing
+    }
+}

@@ -1,0 +1,10 @@
+namespace Cameras.AudioGrabber
+{
+    public enum PlaybackFailureReason
+    {
+        None,
+        DeviceDisabledOrUnplugged,
+        AudioServiceNotRunning,
+        RecordingDeviceDisabled
+    }
+}
