@@ -334,11 +334,9 @@ namespace Cameras.AudioGrabber
                 _audioPlaybackFailed = true;
                 _waitSignal.Set();
 
-                var reason = IsAudioServiceStopped() ? PlaybackFailureReason.AudioServiceNotRunning : PlaybackFailureReason.DeviceDisabled;
+                var reason = IsAudioServiceStopped() ? PlaybackFailureReason.AudioServiceNotRunning : PlaybackFailureReason.DeviceDisabledOrUnplugged;
                 RaiseAudioPlaybackFailedEvent(new PlaybackFailedEventArgs(reason));
             }
-
-            _stoppedSignal.Set();
         }
 
         public void ChangeVolumeLevel(int volumeLevel)

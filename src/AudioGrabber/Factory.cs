@@ -45,7 +45,7 @@ namespace Cameras.AudioGrabber
                 throw new ArgumentNullException("audioGrabber");
             }
 
-            return new StatefulAudioGrabber2(audioGrabber);
+            return new StatefulAudioGrabber(audioGrabber);
         }
 
         public Cameras.AudioGrabber.IStatefulAudioGrabber CreateStatefulAudioGrabber(string deviceId, string deviceName)
@@ -58,7 +58,7 @@ namespace Cameras.AudioGrabber
                 throw new ArgumentNullException("audioGrabber");
             }
 
-            var statefulAudioGrabber = new StatefulAudioGrabber2(audioGrabber);
+            var statefulAudioGrabber = new StatefulAudioGrabber(audioGrabber);
             return statefulAudioGrabber;
         }
     }

@@ -3,15 +3,6 @@ using System;
 namespace Cameras.AudioGrabber
 {
     /// <summary>
-    /// Sepcifies a reason of audio playback failure
-    /// </summary>
-    public enum PlaybackFailureReason
-    {
-        DeviceDisabled = 1,
-        AudioServiceNotRunning
-    }
-
-    /// <summary>
     /// Provides information about audio playback failure.
     /// </summary>
     public class PlaybackFailedEventArgs : EventArgs

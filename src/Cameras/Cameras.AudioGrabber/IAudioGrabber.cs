@@ -1,0 +1,8 @@
+using System;
+
+namespace Cameras.AudioGrabber
+{
+    public interface IAudioGrabber : IAudioGrabberMethods, IAudioGrabberProperties, IAudioGrabberEvents, IDisposable
+    {
+    }
+}

@@ -1,0 +1,30 @@
+using System.Linq;
+using Xunit;
+
+namespace Cameras.AudioGrabber.Tests
+{
+    public class CaptureTests
+    {
+        [Fact]
+        public void CaptureGrabsTheDeviceSoundFromStartToStop()
+        {
+            using (var devices = new DevicesFolder())
+            using (var grabber = Factory.Instance.CreateStatefulAudioGrabber(devices.AddMicrophone("microphone"), "microphone"))
+            {
+                var recorder = new Recorder(grabber);
+
+                grabber.StartCapture();
+                Assert.Equal(new[] { "Starting", "Capturing", "CapturingStarted" }, recorder.WaitFor("CapturingStarted"));
+                Assert.Equal(new WaveFormat { BitsPerSample = 16, Channels = 2, SampleRate = 44100 }, grabber.WaveFormat);
+                for (var i = 0; i < 3; i++)
+                    recorder.WaitFor("Sample");
+
+                grabber.StopCapture();
+                Assert.Equal(new[] { "Stopping", "Idle", "CapturingStopped" }, recorder.WaitFor("CapturingStopped").Skip(3));
+                Assert.Equal(AudioGrabberState.Idle, grabber.State);
+                var sound = DevicesFolder.Sound(44100);
+                Assert.Equal(sound.Concat(sound).Take(3 * 17640), recorder.Samples.Take(3 * 17640));
+            }
+        }
+    }
+}
