@@ -97,10 +97,11 @@ namespace Cameras.AudioGrabber.Tests
         /// </summary>
         public List<string> WaitFor(string name)
         {
+            var deadline = DateTime.UtcNow.AddSeconds(5);
             string raised;
             do
             {
-                if (!_raised.TryTake(out raised, TimeSpan.FromSeconds(5)))
+                if (!_raised.TryTake(out raised, TimeSpan.FromTicks(Math.Max(0, (deadline - DateTime.UtcNow).Ticks))))
                     throw new TimeoutException(name + " not raised; seen: " + string.Join(", ", Seen));
                 if (raised != "Sample")
                     Seen.Add(raised);
