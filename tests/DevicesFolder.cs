@@ -28,12 +28,12 @@ namespace Cameras.AudioGrabber.Tests
         }
 
         /// <summary>
-        /// Writes a 16-bit PCM microphone of a quarter second of <see cref="Sound"/>; returns its device path.
+        /// Writes a 44.1 kHz 16-bit stereo microphone of a quarter second of <see cref="Sound"/>; returns its device path.
         /// </summary>
-        public string AddMicrophone(string name, int sampleRate = 44100, int channels = 2)
+        public string AddMicrophone(string name)
         {
             var devicePath = System.IO.Path.Combine(Path, name + ".wav");
-            using (var writer = new NAudio.Wave.WaveFileWriter(devicePath, new NAudio.Wave.WaveFormat(sampleRate, 16, channels)))
+            using (var writer = new NAudio.Wave.WaveFileWriter(devicePath, new NAudio.Wave.WaveFormat(44100, 16, 2)))
             {
                 var sound = Sound(writer.WaveFormat.AverageBytesPerSecond / 4);
                 writer.Write(sound, 0, sound.Length);
