@@ -38,7 +38,7 @@ namespace Cameras.AudioGrabber
             return new AudioGrabberUsingNAudio2(audioDevice);
         }
 
-        public Cameras.AudioGrabber.IStatefulAudioGrabber CreateStatefulAudioGrabber(IAudioGrabber audioGrabber)
+        public IStatefulAudioGrabber CreateStatefulAudioGrabber(IAudioGrabber audioGrabber)
         {
             if (audioGrabber == null)
             {
@@ -48,7 +48,7 @@ namespace Cameras.AudioGrabber
             return new StatefulAudioGrabber(audioGrabber);
         }
 
-        public Cameras.AudioGrabber.IStatefulAudioGrabber CreateStatefulAudioGrabber(string deviceId, string deviceName)
+        public IStatefulAudioGrabber CreateStatefulAudioGrabber(string deviceId, string deviceName)
         {
             var audioDevice = CreateAudioDevice(deviceId, deviceName);
             var audioGrabber = CreateAudioGrabber(audioDevice);
@@ -58,8 +58,7 @@ namespace Cameras.AudioGrabber
                 throw new ArgumentNullException("audioGrabber");
             }
 
-            var statefulAudioGrabber = new StatefulAudioGrabber(audioGrabber);
-            return statefulAudioGrabber;
+            return new StatefulAudioGrabber(audioGrabber);
         }
     }
 }

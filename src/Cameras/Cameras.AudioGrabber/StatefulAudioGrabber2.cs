@@ -67,7 +67,7 @@ namespace Cameras.AudioGrabber
             RaiseCapturingStoppedEvent(e);
         }
 
-        void currentState_StateChangeRequested(object sender, Cameras.AudioGrabber.States.StateChangeRequestedEventArgs e)
+        void currentState_StateChangeRequested(object sender, StateChangeRequestedEventArgs e)
         {
             AudioGrabberState oldState = _currentState.ID;
             _currentState.StateChangeRequested -= currentState_StateChangeRequested;
