@@ -143,7 +143,7 @@ namespace Cameras.AudioGrabber
             {
                 audioCaptureDevice.StopRecording();
             }
-            catch (MmException ex)
+            catch (MmException)
             {
 
             }
@@ -175,7 +175,7 @@ namespace Cameras.AudioGrabber
             {
                 audioCaptureDevice.StartRecording();
             }
-            catch (MmException ex)
+            catch (MmException)
             {
                 audioCaptureDevice.DataAvailable -= audioCaptureDevice_DataAvailable;
                 audioCaptureDevice.RecordingStopped -= audioCaptureDevice_RecordingStopped;
@@ -210,7 +210,7 @@ namespace Cameras.AudioGrabber
 
                 return playbackDevice;
             }
-            catch (MmException ex)
+            catch (MmException)
             {
                 playbackDevice.PlaybackStopped -= playbackDevice_PlaybackStopped;
                 playbackDevice.Dispose();
@@ -371,7 +371,7 @@ namespace Cameras.AudioGrabber
                     }
                 }
             }
-            catch (MmException ex)
+            catch (MmException)
             {
                 // device disabled or not connected?
             }
